@@ -10,6 +10,7 @@ namespace CrossLauncher
     public class Dialog
     {
         private Window Modal;
+        private Window Parent;
 
         /// <summary>
         /// The text is placed in both the window content and a TextBlock, but the later grid
@@ -19,7 +20,7 @@ namespace CrossLauncher
         {
             Modal = new Window();
 
-            Modal.Owner = Parent;
+            this.Parent = Parent;
             Modal.Width = 400;
             Modal.Height = 150;
 			Modal.Topmost = true;
@@ -49,7 +50,7 @@ namespace CrossLauncher
 
         public void Show()
         {
-            Modal.ShowDialog();
+            Modal.ShowDialog(Parent);
             // Disabling the owner after showing keeps the parent from taking input until OK
             // re-enables it.
             Modal.Owner.IsEnabled = false;

@@ -49,7 +49,7 @@ namespace CrossLauncher
 
             // Callbacks must be registered before Run so that no progress, text or visibility
             // event is raised with nobody listening.
-            Launcher.RegisterCallbacks(
+            MeditationsLauncherCore.Launcher.RegisterCallbacks(
                 new System.Net.DownloadProgressChangedEventHandler(DownloadProgressChanged),
                 new AsyncCompletedEventHandler(DownloadFileCompleted),
                 new EventHandler(ReadGameData),
@@ -62,24 +62,23 @@ namespace CrossLauncher
                 new EventHandler<Launcher.ColorEventArgs>(UpdateMessageColor)
                 );
             this.PointerPressed += OnWindowDrag;
-            Launcher.Run();
+            MeditationsLauncherCore.Launcher.Run();
         }
 
         private void OnWindowDrag(object sender, PointerPressedEventArgs e)
         {
-            BeginMoveDrag();
+            BeginMoveDrag(e);
         }
 
         /// <summary>
         /// Launcher cleanup runs first, then the process is ended outright so background work
         /// cannot keep it alive.
         /// </summary>
-        protected override bool HandleClosing()
+        protected override void OnClosing(WindowClosingEventArgs e)
         {
-            Launcher.OnClose();
-            bool flag = base.HandleClosing();
+            MeditationsLauncherCore.Launcher.OnClose();
+            base.OnClosing(e);
             Environment.Exit(0);
-            return flag;
         }
 
         private void UpdateProgressVisibility(object sender, Launcher.VisibilityEventArgs e)
@@ -127,12 +126,12 @@ namespace CrossLauncher
                 ButtonDataDictionary = new Dictionary<string, string>();
             }
 
-            using (System.IO.StreamReader inFile = new System.IO.StreamReader(Launcher.DescriptionFileName))
+            using (System.IO.StreamReader inFile = new System.IO.StreamReader(MeditationsLauncherCore.Launcher.DescriptionFileName))
             {
                 Model.Description = inFile.ReadToEnd();
             }
 
-            using (System.IO.StreamReader inFile = new System.IO.StreamReader(Launcher.CreditsFileName))
+            using (System.IO.StreamReader inFile = new System.IO.StreamReader(MeditationsLauncherCore.Launcher.CreditsFileName))
             {
                 Model.Creditz.Clear();
                 while (!inFile.EndOfStream)
@@ -168,13 +167,13 @@ namespace CrossLauncher
                 }
             }
 
-            using (System.IO.StreamReader inFile = new System.IO.StreamReader(Launcher.ExecutableFileName))
+            using (System.IO.StreamReader inFile = new System.IO.StreamReader(MeditationsLauncherCore.Launcher.ExecutableFileName))
             {
                 // The first line names the Windows executable; on macOS the second line names the
                 // app bundle instead.
                 Executable = inFile.ReadLine();
 
-                if (Launcher.Platform == "osx")
+                if (MeditationsLauncherCore.Launcher.Platform == "osx")
                 {
                     Executable = inFile.ReadLine();
                 }
@@ -197,22 +196,22 @@ namespace CrossLauncher
         {
             // Executable is appended to TempDirPath without a separator, so TempDirPath must end
             // with one.
-            if (Launcher.Platform == "win" && System.IO.File.Exists(Launcher.TempDirPath + Executable))
+            if (MeditationsLauncherCore.Launcher.Platform == "win" && System.IO.File.Exists(MeditationsLauncherCore.Launcher.TempDirPath + Executable))
             {
-                System.Diagnostics.Process.Start(Launcher.TempDirPath + Executable);
+                System.Diagnostics.Process.Start(MeditationsLauncherCore.Launcher.TempDirPath + Executable);
             }
-            else if (Launcher.Platform == "osx" && System.IO.Directory.Exists(Launcher.TempDirPath + Executable))
+            else if (MeditationsLauncherCore.Launcher.Platform == "osx" && System.IO.Directory.Exists(MeditationsLauncherCore.Launcher.TempDirPath + Executable))
             {
                 // The binaries inside the bundle get execute permission before opening, since it
                 // may be missing after download.
-                string execDir = Launcher.TempDirPath + Executable + "/Contents/MacOS";
+                string execDir = MeditationsLauncherCore.Launcher.TempDirPath + Executable + "/Contents/MacOS";
                 if (System.IO.Directory.Exists(execDir)) {
                     // Each single quote becomes '\'' so the path stays one single-quoted shell
                     // argument.
                     Shell.Execute("chmod -R +x '" + execDir.Replace("'", "'\\''") + "'").WaitForExit();
                 }
 
-                var execPath = System.IO.Path.Combine(Launcher.TempDirPath, Executable);
+                var execPath = System.IO.Path.Combine(MeditationsLauncherCore.Launcher.TempDirPath, Executable);
                 Shell.Execute("open '" + execPath.Replace("'", "'\\''") + "'");
 
                 Console.WriteLine("open \"" + execPath + "\"");
@@ -225,13 +224,13 @@ namespace CrossLauncher
                 System.Diagnostics.Process.Start(
                     new System.Diagnostics.ProcessStartInfo {
                         UseShellExecute = true,
-                        FileName = "http://data.launcher-content.example/data/web/" + Launcher.FileName.Split('.')[0] + "/" + Executable,
+                        FileName = "http://data.launcher-content.example/data/web/" + MeditationsLauncherCore.Launcher.FileName.Split('.')[0] + "/" + Executable,
                     });
             }
 
             // The window stays open while next month's data is still downloading, since closing
             // exits the process.
-            if (!Launcher.IsCurrentlyDownloadingNextMonthData)
+            if (!MeditationsLauncherCore.Launcher.IsCurrentlyDownloadingNextMonthData)
             {
                 Close();
             }

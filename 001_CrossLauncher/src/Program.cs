@@ -1,5 +1,5 @@
 using Avalonia;
-using Avalonia.Logging.Serilog;
+using Avalonia.Controls;
 using System;
 
 namespace CrossLauncher
@@ -8,14 +8,19 @@ namespace CrossLauncher
     {
         static void Main(string[] args)
         {
-            BuildAvaloniaApp().Start<MainWindow>();
+            BuildAvaloniaApp().Start(AppMain, args);
+        }
+
+        static void AppMain(Application app, string[] args)
+        {
+            app.Run(new MainWindow());
         }
 
         public static AppBuilder BuildAvaloniaApp()
         {
             AppBuilder appBuilder =
                 AppBuilder.Configure<App>()
-                .LogToDebug();
+                .LogToTrace();
 
             // macOS uses the native backend with Skia rendering; every other platform lets
             // Avalonia choose.

@@ -105,39 +105,39 @@ namespace MeditationsLauncherCore
 
     private static void UpdateProgressVisibility(bool Visibility)
     {
-      (Launcher.UpdateProgressVisibilityCallback)(null, new Launcher.VisibilityEventArgs(Visibility));
+      Launcher.UpdateProgressVisibilityCallback(null, new Launcher.VisibilityEventArgs(Visibility));
     }
 
     private static void UpdateLaunchVisibility(bool Visibility)
     {
-      (Launcher.UpdateLaunchVisibilityCallback)(null, new Launcher.VisibilityEventArgs(Visibility));
+      Launcher.UpdateLaunchVisibilityCallback(null, new Launcher.VisibilityEventArgs(Visibility));
     }
 
     private static void UpdateMessage(string Text, string Color = "Black")
     {
-      (Launcher.UpdateMessageCallback)(null, new Launcher.TextEventArgs
+      Launcher.UpdateMessageCallback(null, new Launcher.TextEventArgs
       {
         Text = Text
       }
       );
 
-      (Launcher.UpdateMessageColorCallback)(null, new Launcher.ColorEventArgs(Color));
+      Launcher.UpdateMessageColorCallback(null, new Launcher.ColorEventArgs(Color));
     }
 
     private static void ShowErrorMessage(string Text)
     {
-      (Launcher.UpdateMessageCallback)(null, new Launcher.TextEventArgs
+      Launcher.UpdateMessageCallback(null, new Launcher.TextEventArgs
       {
         Text = Text
       }
       );
 
-      (Launcher.UpdateMessageColorCallback)(null, new Launcher.ColorEventArgs("#FFE1303F"));
+      Launcher.UpdateMessageColorCallback(null, new Launcher.ColorEventArgs("#FFE1303F"));
     }
 
     private static void UpdateProgress(string Text)
     {
-      (Launcher.UpdateProgressCallback)(null, new Launcher.TextEventArgs
+      Launcher.UpdateProgressCallback(null, new Launcher.TextEventArgs
       {
         Text = Text
       }
@@ -146,7 +146,7 @@ namespace MeditationsLauncherCore
 
     private static void UpdateSpeed(string Text)
     {
-      (Launcher.UpdateSpeedCallback)(null, new Launcher.TextEventArgs
+      Launcher.UpdateSpeedCallback(null, new Launcher.TextEventArgs
       {
         Text = Text
       }
@@ -155,7 +155,7 @@ namespace MeditationsLauncherCore
 
     private static void UpdateTheDate(string Text)
     {
-      (Launcher.UpdateTheDateCallback)(null, new Launcher.TextEventArgs
+      Launcher.UpdateTheDateCallback(null, new Launcher.TextEventArgs
       {
         Text = Text
       }

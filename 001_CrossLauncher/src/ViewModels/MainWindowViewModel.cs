@@ -63,7 +63,7 @@ namespace CrossLauncher.ViewModels
             set => this.RaiseAndSetIfChanged(ref _messageColor, value);
         }
 
-        public ReactiveUI.ReactiveCommand CommandOfSomeSort { get; }
+        public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CommandOfSomeSort { get; }
         /// <summary>
         /// Holds ready-made list items, so items must be created and changed on the UI thread.
         /// </summary>
