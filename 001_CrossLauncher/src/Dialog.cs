@@ -40,6 +40,8 @@ namespace CrossLauncher
             // text.
             ButtonInWindow.RenderTransform = new TranslateTransform(0, 50);
             ButtonInWindow.Click += OKButton_Click;
+            // However the dialog closes, the owner takes input again.
+            Modal.Closed += (sender, e) => Parent.IsEnabled = true;
 
 
             Grid grid = new Grid();
@@ -51,16 +53,14 @@ namespace CrossLauncher
         public void Show()
         {
             Modal.ShowDialog(Parent);
-            // Disabling the owner after showing keeps the parent from taking input until OK
-            // re-enables it.
+            // Disabling the owner after showing keeps the parent from taking input until the
+            // dialog closes.
             Modal.Owner.IsEnabled = false;
         }
 
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
             Modal.Close();
-            // Closing by any route other than OK leaves the owner disabled.
-            Modal.Owner.IsEnabled = true;
         }
     }
 }

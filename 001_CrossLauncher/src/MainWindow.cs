@@ -141,8 +141,8 @@ namespace CrossLauncher
                     // text.
                     string[] str = inFile.ReadLine().Split(new string[] {"###"}, StringSplitOptions.RemoveEmptyEntries);
                     // Only lines with exactly two pieces become clickable; one or three or more
-                    // pieces show just the first piece as text. An empty line gives no pieces, so
-                    // str[0] throws there.
+                    // pieces show just the first piece as text. An empty line gives no pieces and
+                    // adds no item.
                     if(str.Length == 2) {
                         TextBlock textBlock = new TextBlock();
                         textBlock.Text = str[0];
@@ -150,7 +150,7 @@ namespace CrossLauncher
                         textBlock.TextAlignment = TextAlignment.Right;
 
                         ListBoxItem listBoxItem = new ListBoxItem();
-                        listBoxItem.PointerPressed += CreditsButtonClick;
+                        listBoxItem.AddHandler(PointerPressedEvent, CreditsButtonClick, RoutingStrategies.Bubble, true);
                         listBoxItem.Content = textBlock;
                         listBoxItem.Cursor = new Cursor(StandardCursorType.Hand);
 
@@ -158,7 +158,7 @@ namespace CrossLauncher
                         // Keyed by title, so a repeated title keeps the last link while both items
                         // still appear.
                         ButtonDataDictionary[str[0]] = str[1];
-                    } else {
+                    } else if(str.Length > 0) {
                         TextBlock textBlock = new TextBlock();
                         textBlock.Text = str[0];
                         textBlock.TextAlignment = TextAlignment.Right;
