@@ -183,7 +183,7 @@ namespace Tests
 
             Directory.Delete("tmp/Game.app", true);
             Play(window).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            Until(() => File.Exists("opened-links.txt"));
+            Until(() => File.Exists("opened-links.txt") && File.ReadAllText("opened-links.txt").EndsWith("\n"));
             Assert.Equal("http://data.launcher-content.example/data/web/13-12-2026/Game.app\n", File.ReadAllText("opened-links.txt"));
 
             Until(() => !Launcher.IsCurrentlyDownloadingNextMonthData);
@@ -205,7 +205,7 @@ namespace Tests
 
             Click("Write to us");
             Click("Game by A. Maker");
-            Until(() => File.Exists("opened-links.txt"));
+            Until(() => File.Exists("opened-links.txt") && File.ReadAllText("opened-links.txt").EndsWith("\n"));
             Assert.Equal("https://maker.example/\n", File.ReadAllText("opened-links.txt"));
         }
 
