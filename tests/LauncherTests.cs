@@ -165,6 +165,17 @@ namespace Tests
             window = new MainWindow();
             Assert.True(window.Model.LaunchVisibility); // shown at once from the archive kept
             Assert.Equal(Description, window.Model.Description);
+
+            // A broken archive kept, then a failed download: each shows its error and leaves no file.
+            File.WriteAllText("01-12-2026.zip", "not a zip");
+            window = new MainWindow();
+            Assert.Equal("Error getting game data. Please restart the launcher.", window.Model.Message);
+            Assert.False(File.Exists("01-12-2026.zip"));
+            Server.Answer = "[1.0, 01-12-2026, 01-12-2026.zip, meditations, http://data.launcher.example/missing.zip, http://data.launcher.example/missing.zip]";
+            window = new MainWindow();
+            Until(() => window.Model.MessageColor.ToString() == Red);
+            Assert.Equal("ERROR: Connection to the server failed", window.Model.Message);
+            Assert.False(File.Exists("01-12-2026.zip"));
         }
 
         [AvaloniaFact]

@@ -240,7 +240,15 @@ namespace MeditationsLauncherCore
 
     private static void OnFallbackDownloadCompleted(object sender, AsyncCompletedEventArgs e)
     {
-      Launcher.LoadFallbackGameArchive();
+      if(e.Error != null)
+      {
+        File.Delete(Launcher.FileName);
+        ShowErrorMessage("ERROR: Connection to the server failed");
+      }
+      else
+      {
+        Launcher.LoadFallbackGameArchive();
+      }
       Launcher.DownloadFileCompletedCallback(sender, e);
     }
 
@@ -476,15 +484,30 @@ namespace MeditationsLauncherCore
 
     private static void LoadFallbackGameArchive()
     {
-      if(!Directory.Exists(TempDirPath))
+      try
       {
-        Directory.CreateDirectory(TempDirPath);
+        if(!Directory.Exists(TempDirPath))
+        {
+          Directory.CreateDirectory(TempDirPath);
+        }
+
+        // Extract game archive
+        ArchiveHelper.Extract(Launcher.FileName, Launcher.TempDirPath, "", Launcher.Password);
+
+        Launcher.GameDataLoaded(null, new EventArgs());
       }
+      catch
+      {
+        if(Directory.Exists(TempDirPath))
+        {
+          WorkaroundForceDeleteDirectory(TempDirPath);
+        }
 
-      // Extract game archive
-      ArchiveHelper.Extract(Launcher.FileName, Launcher.TempDirPath, "", Launcher.Password);
+        // The next start downloads the archive again
+        File.Delete(Launcher.FileName);
 
-      Launcher.GameDataLoaded(null, new EventArgs());
+        ShowErrorMessage("Error getting game data. Please restart the launcher.");
+      }
     }
 
     public static void OnClose()
