@@ -84,6 +84,7 @@ namespace Tests
             Until(() => !Launcher.IsCurrentlyDownloadingNextMonthData);
 
             Assert.Equal("SUNDAY\nDECEMBER 13", window.Model.Date);
+            Assert.Equal("?d=" + DateTime.Today.ToString("dd-MM-yyyy"), Server.Query); // today's answer is asked for
             Assert.Equal(Description, window.Model.Description);
             Assert.Equal(new[] { "Game by A. Maker", "Music by B. Sound", "Thank you for playing", "Write to us" }, window.Model.Creditz.Select(item => ((TextBlock)item.Content).Text));
             Assert.Equal(100, window.Model.Progress);

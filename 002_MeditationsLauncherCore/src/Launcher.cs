@@ -296,7 +296,7 @@ namespace MeditationsLauncherCore
       string ConnectionResult;
       try
       {
-        ConnectionResult = WebAPI.Get(Launcher.ServerURL + "?d=01-01-2019");
+        ConnectionResult = WebAPI.Get(Launcher.ServerURL + "?d=" + DateTime.Today.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture));
       }
       catch
       {

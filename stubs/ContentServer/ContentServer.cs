@@ -22,6 +22,7 @@ namespace Stubs
     public string Password = "meditations";
     public bool Fallback = false; // the answer gains the win and osx fallback URLs
     public string Answer = null; // the answer text outright; null: made from the settings above
+    public string Query = null; // the query of the last request for today's data
     public string ContentFolder = Path.Combine(AppContext.BaseDirectory, "content");
 
     private TcpListener Listener;
@@ -78,7 +79,12 @@ namespace Stubs
         string[] RequestLine = (Reader.ReadLine() ?? "").Split(' ');
         while(!string.IsNullOrEmpty(Reader.ReadLine())) { }
 
-        byte[] Body = RequestLine.Length < 3 ? null : Respond(new Uri(new Uri("http://localhost/"), RequestLine[1]).AbsolutePath);
+        Uri Url = RequestLine.Length < 3 ? null : new Uri(new Uri("http://localhost/"), RequestLine[1]);
+        if(Url != null && Url.AbsolutePath == "/")
+        {
+          Query = Url.Query;
+        }
+        byte[] Body = Url == null ? null : Respond(Url.AbsolutePath);
         string Head = Body == null ? "HTTP/1.1 404 Not Found\r\nContent-Length: 0" : "HTTP/1.1 200 OK\r\nContent-Length: " + Body.Length;
         Stream.Write(Encoding.ASCII.GetBytes(Head + "\r\nConnection: close\r\n\r\n"));
         if(Body != null)
