@@ -234,7 +234,7 @@ namespace MeditationsLauncherCore
       Launcher.UpdateMessage("", "Black");
       Launcher.UpdateProgressVisibility(false);
 
-      PersistentDataHelper.Data.ForceUpdateNextMonth = false;
+      PersistentDataHelper.Data.ForceUpdateNextMonth = e.Error != null;
       PersistentDataHelper.Save();
     }
 
@@ -339,7 +339,7 @@ namespace MeditationsLauncherCore
 
       if(PersistentDataHelper.Data.FallbackArchive != string.Empty)
       {
-        if(PersistentDataHelper.Data.FallbackDate.DayOfYear != Launcher.Date.DayOfYear)
+        if(PersistentDataHelper.Data.FallbackDate.Date != Launcher.Date.Date)
         {
           if(File.Exists(PersistentDataHelper.Data.FallbackArchive))
           {
@@ -405,6 +405,7 @@ namespace MeditationsLauncherCore
       if(PersistentDataHelper.Data.CurrentMonth != Launcher.CurrentMonth || !File.Exists(Launcher.CurrentMonthDataFileName))
       {
         Launcher.DownloadStopwatch.Restart();
+        Launcher.LastBytesReceived = 0;
         UpdateProgressVisibility(true);
         UpdateLaunchVisibility(false);
 
@@ -432,6 +433,7 @@ namespace MeditationsLauncherCore
         WebAPI.DownloadFile(Launcher.ServerDataURL + Launcher.NextMonth + "-" + Launcher.Platform + ".zip", Launcher.NextMonthDataFileName, Launcher.OnDownloadProgressChanged, Launcher.OnDownloadNextMonthFileCompleted);
 
         Launcher.DownloadStopwatch.Restart();
+        Launcher.LastBytesReceived = 0;
         IsCurrentlyDownloadingNextMonthData = true;
         PersistentDataHelper.Data.ForceUpdateNextMonth = true;
         PersistentDataHelper.Save();

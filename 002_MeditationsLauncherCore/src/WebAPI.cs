@@ -26,17 +26,17 @@ namespace MeditationsLauncherCore
 
     public static WebClient DownloadFile(string URI, string FileName, DownloadProgressChangedEventHandler OnDownloadProgressChanged = null, AsyncCompletedEventHandler OnDownloadFileCompleted = null)
     {
-      using (WebClient webClient = new WebClient())
-      {
-        if(OnDownloadProgressChanged != null)
-          webClient.DownloadProgressChanged += OnDownloadProgressChanged;
+      // Not disposed here: the download goes on after this returns
+      WebClient webClient = new WebClient();
 
-        if(OnDownloadFileCompleted != null)
-          webClient.DownloadFileCompleted += OnDownloadFileCompleted;
+      if(OnDownloadProgressChanged != null)
+        webClient.DownloadProgressChanged += OnDownloadProgressChanged;
 
-        webClient.DownloadFileAsync(new Uri(URI), FileName);
-        return webClient;
-      }
+      if(OnDownloadFileCompleted != null)
+        webClient.DownloadFileCompleted += OnDownloadFileCompleted;
+
+      webClient.DownloadFileAsync(new Uri(URI), FileName);
+      return webClient;
     }
   }
 }
