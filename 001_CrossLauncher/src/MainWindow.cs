@@ -16,7 +16,7 @@ namespace CrossLauncher
 {
     public class MainWindow : Window
     {
-        private Dictionary<string, string> ButtonDataDictionary;
+        private Dictionary<ListBoxItem, string> ButtonDataDictionary;
         public MainWindowViewModel Model = new MainWindowViewModel();
         private string Executable = "";
         public MainWindow()
@@ -123,7 +123,7 @@ namespace CrossLauncher
         private void ReadGameData(object sender, EventArgs e)
         {
             if(ButtonDataDictionary == null) {
-                ButtonDataDictionary = new Dictionary<string, string>();
+                ButtonDataDictionary = new Dictionary<ListBoxItem, string>();
             }
 
             using (System.IO.StreamReader inFile = new System.IO.StreamReader(MeditationsLauncherCore.Launcher.DescriptionFileName))
@@ -155,9 +155,8 @@ namespace CrossLauncher
                         listBoxItem.Cursor = new Cursor(StandardCursorType.Hand);
 
                         Model.Creditz.Add(listBoxItem);
-                        // Keyed by title, so a repeated title keeps the last link while both items
-                        // still appear.
-                        ButtonDataDictionary[str[0]] = str[1];
+                        // Keyed by item, so a repeated title keeps each item's own link.
+                        ButtonDataDictionary[listBoxItem] = str[1];
                     } else if(str.Length > 0) {
                         TextBlock textBlock = new TextBlock();
                         textBlock.Text = str[0];
@@ -243,7 +242,7 @@ namespace CrossLauncher
 
         private void CreditsButtonClick(object sender, RoutedEventArgs e)
         {
-            string tag = (((ListBoxItem)sender).Content as TextBlock).Text;
+            ListBoxItem tag = (ListBoxItem)sender;
             // Items built from one-piece lines have no dictionary entry and do nothing when
             // clicked.
             if (!ButtonDataDictionary.ContainsKey(tag)) return;
@@ -265,8 +264,8 @@ namespace CrossLauncher
 
         private void DownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
         {
-            // TotalBytesToReceive is -1 when the size is unknown, which makes this value negative.
-            Model.Progress = e.BytesReceived * 100.0 / e.TotalBytesToReceive;
+            // TotalBytesToReceive is -1 when the size is unknown: the bar then stays at 0.
+            Model.Progress = e.TotalBytesToReceive > 0 ? e.BytesReceived * 100.0 / e.TotalBytesToReceive : 0;
         }
 
         private void DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)

@@ -24,7 +24,7 @@ namespace CrossLauncher
 
             // macOS uses the native backend with Skia rendering; every other platform lets
             // Avalonia choose.
-            if (Environment.OSVersion.Platform == PlatformID.MacOSX)
+            if (OperatingSystem.IsMacOS())
                 return appBuilder.UseAvaloniaNative().UseSkia();
             else
                 return appBuilder.UsePlatformDetect();
