@@ -500,10 +500,7 @@ namespace MeditationsLauncherCore
       }
       catch
       {
-        if(Directory.Exists(TempDirPath))
-        {
-          WorkaroundForceDeleteDirectory(TempDirPath);
-        }
+        Launcher.DeleteTempFiles();
 
         // The next start downloads the archive again
         File.Delete(Launcher.FileName);
