@@ -214,7 +214,7 @@ namespace MeditationsLauncherCore
         Launcher.DownloadStopwatch.Restart();
       }
 
-      Launcher.UpdateProgress(((float)e.BytesReceived / (1000f * 1024f)).ToString("0.00") + " MB / " + ((float)e.TotalBytesToReceive / (1000f * 1024f)).ToString("0.00") + " MB");
+      Launcher.UpdateProgress((e.BytesReceived / (1000f * 1024f)).ToString("0.00") + " MB / " + (e.TotalBytesToReceive / (1000f * 1024f)).ToString("0.00") + " MB");
       Launcher.UpdateSpeed(Launcher.DownloadSpeed.ToString("0.00") + " MB/s");
       DownloadProgressChangedCallback(sender, e);
     }

@@ -17,8 +17,7 @@ namespace MeditationsLauncherCore
         Arguments = "-c \"" + cmd + "\"",
       };
 
-      Process process = Process.Start(processInfo);
-      return process;
+      return Process.Start(processInfo);
     }
   }
 }
