@@ -451,16 +451,16 @@ namespace MeditationsLauncherCore
           Directory.CreateDirectory(TempDirPath);
         }
 
-        // Extract json archive
+        // Extract game archive
         ArchiveHelper.Extract(Launcher.CurrentMonthDataFileName, Launcher.TempDirPath, Launcher.FileName);
 
         // Loading data to memory
-        string JSONZip = Launcher.TempDirPath + Launcher.FileName;
+        string GameZip = Launcher.TempDirPath + Launcher.FileName;
 
-        if(File.Exists(JSONZip))
+        if(File.Exists(GameZip))
         {
-          ArchiveHelper.Extract(JSONZip, Launcher.TempDirPath, "", Launcher.Password);
-          File.Delete(JSONZip);
+          ArchiveHelper.Extract(GameZip, Launcher.TempDirPath, "", Launcher.Password);
+          File.Delete(GameZip);
         }
 
         Launcher.GameDataLoaded(null, new EventArgs());
